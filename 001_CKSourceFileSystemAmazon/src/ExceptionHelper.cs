@@ -6,7 +6,7 @@ namespace CKSource.FileSystem.Amazon
 {
 	internal static class ExceptionHelper
 	{
-		public static FileSystemException ToFileSystemException(AmazonServiceException amazonException, string path, string unauthorizedMessage)
+		public static FileSystemException ToFileSystemException(this AmazonServiceException amazonException, string path, string unauthorizedMessage)
 		{
 			if (amazonException.StatusCode != HttpStatusCode.NotFound)
 			{

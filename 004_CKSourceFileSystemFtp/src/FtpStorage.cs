@@ -2,7 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.FtpClient;
+using CKSource.FileSystem.Exceptions;
+using FluentFTP;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -241,7 +242,7 @@ namespace CKSource.FileSystem.Ftp
 			{
 				if (!await ftpClient.DirectoryExistsAsync(GetFtpPath(path)))
 				{
-					throw new FolderNotFoundException();
+					throw new FolderMissingException(path);
 				}
 
 				return null;
