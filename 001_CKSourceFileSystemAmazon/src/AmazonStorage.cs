@@ -86,11 +86,11 @@ namespace CKSource.FileSystem.Amazon
         {
             var clientConfig = new AmazonS3Config
             {
-                RegionEndpoint = RegionEndpoint.GetBySystemName(_region),
+                RegionEndpoint = _region == null ? null : RegionEndpoint.GetBySystemName(_region),
                 SignatureVersion = _signatureVersion,
             };
 
-            return new AmazonS3Client(_credentials, clientConfig);
+            return new AmazonS3Client(_credentials ?? FallbackCredentialsFactory.GetCredentials(), clientConfig);
         }
 
         #region IFileSystem implementation
