@@ -56,11 +56,20 @@ namespace CKSource.FileSystem.Azure
         /// <param name="container">The container of the storage.</param>
         /// <param name="root">The path to the root folder.</param>
         public AzureStorage(string account, string key, string container, string root)
+            : this(new CloudStorageAccount(new StorageCredentials(account, key), useHttps: true), container, root)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="AzureStorage"/> class with storage account and root folder.
+        /// </summary>
+        /// <param name="storageAccount">The account of the storage.</param>
+        /// <param name="container">The container of the storage.</param>
+        /// <param name="root">The path to the root folder.</param>
+        public AzureStorage(CloudStorageAccount storageAccount, string container, string root)
         {
             _root = root;
 
-            var credentials = new StorageCredentials(account, key);
-            var storageAccount = new CloudStorageAccount(credentials, useHttps: true);
             var blobClient = storageAccount.CreateCloudBlobClient();
 
             _container = blobClient.GetContainerReference(container);
