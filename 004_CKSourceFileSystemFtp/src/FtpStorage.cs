@@ -204,7 +204,7 @@ namespace CKSource.FileSystem.Ftp
 		{
 			using (var ftpClient = CreateFtpClient())
 			{
-				var items = await ftpClient.GetListingAsync(path);
+				var items = await ftpClient.GetListingAsync(GetFtpPath(path));
 
 				return new FolderListResult(items.Where(x => x.Type == FtpFileSystemObjectType.Directory).Select(x => new FolderInfo(x.Name)).ToList());
 			}
@@ -222,7 +222,7 @@ namespace CKSource.FileSystem.Ftp
 		{
 			using (var ftpClient = CreateFtpClient())
 			{
-				var items = await ftpClient.GetListingAsync(path);
+				var items = await ftpClient.GetListingAsync(GetFtpPath(path));
 
 				return new FileListResult(items.Where(x => x.Type == FtpFileSystemObjectType.File).Select(x => new FtpFileInfo(GetFtpPath(Path.Combine(path, x.Name)), x.Modified, x.Size)).ToList());
 			}
@@ -245,7 +245,7 @@ namespace CKSource.FileSystem.Ftp
 					throw new FolderMissingException(path);
 				}
 
-				return null;
+				return new FolderInfo(Path.GetFolderName(path));
 			}
 		}
 
