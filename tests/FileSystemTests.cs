@@ -21,7 +21,7 @@ namespace CKSource.FileSystem.Tests
 		protected abstract IFileSystem Create(string root);
 
 		/// <summary>
-		/// How many times a folder move calls its progress callback for a folder holding one file.
+		/// How many times a folder move, and a folder delete, call their progress callback for a folder holding one file.
 		/// </summary>
 		protected virtual int ProgressCallsOfAFolderMove => 0;
 
