@@ -36,6 +36,7 @@ namespace CKSource.FileSystem.Tests
 		public async Task ErrorsBecomeFileSystemExceptions()
 		{
 			var fileSystem = await CreateUnderRootAsync();
+			await WriteTextAsync(fileSystem, "/missing.txt.old", "x");
 			await Assert.ThrowsAsync<FileMissingException>(() => fileSystem.GetFileInfoAsync("/missing.txt", None));
 			await Assert.ThrowsAsync<FolderMissingException>(() => fileSystem.GetFolderInfoAsync("/missing/", None));
 			await Assert.ThrowsAsync<FileMissingException>(() => fileSystem.ReadAsync("/missing.txt", None));

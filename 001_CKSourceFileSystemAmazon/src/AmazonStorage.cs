@@ -462,7 +462,7 @@ namespace CKSource.FileSystem.Amazon
             try
             {
                 var listObjectsResponse = await client.ListObjectsAsync(new ListObjectsRequest {BucketName = _bucket, Prefix = amazonPath, Delimiter = "/"}, cancellationToken);
-                var s3Object = listObjectsResponse.S3Objects.FirstOrDefault();
+                var s3Object = listObjectsResponse.S3Objects.FirstOrDefault(o => o.Key == amazonPath);
                 if (s3Object == null)
                 {
                     throw new FileMissingException();
