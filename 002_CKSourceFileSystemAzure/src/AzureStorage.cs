@@ -174,6 +174,7 @@ namespace CKSource.FileSystem.Azure
             try
             {
                 await destBlob.StartCopyAsync(srcBlob, cancellationToken);
+                await WaitForCopyAsync(destBlob, cancellationToken);
                 await srcBlob.DeleteAsync(cancellationToken);
             }
             catch (StorageException e)
@@ -217,6 +218,7 @@ namespace CKSource.FileSystem.Azure
                         var destBlob = _container.GetBlockBlobReference(destPathFile);
 
                         await destBlob.StartCopyAsync(srcBlob, cancellationToken);
+                        await WaitForCopyAsync(destBlob, cancellationToken);
                         await srcBlob.DeleteAsync(cancellationToken);
                     }
                 }
@@ -459,6 +461,20 @@ namespace CKSource.FileSystem.Azure
             catch (StorageException e)
             {
                 throw ExceptionHelper.ToFileSystemException(e, azurePath, "Unauthorized to access file");
+            }
+        }
+
+        private static async Task WaitForCopyAsync(CloudBlob destBlob, CancellationToken cancellationToken)
+        {
+            while (destBlob.CopyState.Status == CopyStatus.Pending)
+            {
+                await Task.Delay(100, cancellationToken);
+                await destBlob.FetchAttributesAsync(cancellationToken);
+            }
+
+            if (destBlob.CopyState.Status != CopyStatus.Success)
+            {
+                throw new StorageException("Copy to " + destBlob.Name + " ended as " + destBlob.CopyState.Status + ": " + destBlob.CopyState.StatusDescription);
             }
         }
 
