@@ -22,7 +22,11 @@ namespace CKSource.FileSystem.Tests
 			};
 			await fileSystem.CreateFolderAsync(Root, None);
 			await WriteTextAsync(fileSystem, Root + "a.txt", "secret text");
-			Assert.Equal("secret text", await ReadTextAsync(fileSystem, Root + "a.txt"));
+			// tests/ftps.py lets one address hold two connections, so each read must close its own.
+			for (var i = 0; i < 3; i++)
+			{
+				Assert.Equal("secret text", await ReadTextAsync(fileSystem, Root + "a.txt"));
+			}
 		}
 
 		[Fact]

@@ -28,6 +28,72 @@ namespace CKSource.FileSystem.Ftp
 	}
 
 	/// <summary>
+	/// The stream of a file being read, which disconnects its FTP client when it is disposed.
+	/// </summary>
+	internal class FtpReadStream : Stream
+	{
+		private readonly Stream _stream;
+
+		private readonly FtpClient _ftpClient;
+
+		public FtpReadStream(Stream stream, FtpClient ftpClient)
+		{
+			_stream = stream;
+			_ftpClient = ftpClient;
+		}
+
+		public override bool CanRead { get { return _stream.CanRead; } }
+
+		public override bool CanSeek { get { return _stream.CanSeek; } }
+
+		public override bool CanWrite { get { return _stream.CanWrite; } }
+
+		public override long Length { get { return _stream.Length; } }
+
+		public override long Position { get { return _stream.Position; } set { _stream.Position = value; } }
+
+		public override void Flush()
+		{
+			_stream.Flush();
+		}
+
+		public override int Read(byte[] buffer, int offset, int count)
+		{
+			return _stream.Read(buffer, offset, count);
+		}
+
+		public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+		{
+			return _stream.ReadAsync(buffer, offset, count, cancellationToken);
+		}
+
+		public override long Seek(long offset, SeekOrigin origin)
+		{
+			return _stream.Seek(offset, origin);
+		}
+
+		public override void SetLength(long value)
+		{
+			_stream.SetLength(value);
+		}
+
+		public override void Write(byte[] buffer, int offset, int count)
+		{
+			_stream.Write(buffer, offset, count);
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				_stream.Dispose();
+				_ftpClient.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+	}
+
+	/// <summary>
 	/// <para>An implementation of FtpStorage  stores files on the (s)FTP server.</para>
 	/// <para>The underlying <a href="http://netftp.codeplex.com/">NetFtpClient</a> requires <a href="http://msdn.microsoft.com/pl-pl/library/hh162529.aspx">.NET Framework 4.0</a>.</para>
 	/// <para>Since FTP has serious limitations on the number of concurrent FTP connections (8 at the same time for ProFTP), one should never store inventory of files and folders using this backend in production unless this is worked around using memory caching (e.g. using the WebCache provider).</para>
@@ -196,7 +262,15 @@ namespace CKSource.FileSystem.Ftp
 		public async Task<Stream> ReadAsync(string path, CancellationToken cancellationToken)
 		{
 			var ftpClient = CreateFtpClient();
-			return await ftpClient.OpenReadAsync(GetFtpPath(path));
+			try
+			{
+				return new FtpReadStream(await ftpClient.OpenReadAsync(GetFtpPath(path)), ftpClient);
+			}
+			catch
+			{
+				ftpClient.Dispose();
+				throw;
+			}
 		}
 
 		/// <inheritdoc />
