@@ -13,7 +13,6 @@ namespace CKSource.FileSystem.Amazon
         private readonly string _bucket;
         private readonly string _region;
         private readonly string _key;
-        private readonly string _signatureVersion;
 
         public AmazonFileInfo(S3Object s3Object, string bucket, string region, AmazonS3Client client)
             : base(Path.GetFileName("/" + s3Object.Key))

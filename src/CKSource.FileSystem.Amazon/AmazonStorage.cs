@@ -147,14 +147,14 @@ namespace CKSource.FileSystem.Amazon
                     var s3Objects = new List<S3Object>();
                     do
                     {
-                        var listObjectsRequest = await client.ListObjectsAsync(new ListObjectsRequest
+                        var listObjectsResponse = await client.ListObjectsAsync(new ListObjectsRequest
                         {
                             BucketName = _bucket,
                             Prefix = amazonPath,
                             Marker = marker
                         }, cancellationToken);
-                        s3Objects.AddRange(listObjectsRequest.S3Objects);
-                        marker = listObjectsRequest.NextMarker;
+                        s3Objects.AddRange(listObjectsResponse.S3Objects);
+                        marker = listObjectsResponse.NextMarker;
                     }
                     while (marker != null);
     
@@ -219,14 +219,14 @@ namespace CKSource.FileSystem.Amazon
                     var s3Objects = new List<S3Object>();
                     do
                     {
-                        var listObjectsRequest = await client.ListObjectsAsync(new ListObjectsRequest
+                        var listObjectsResponse = await client.ListObjectsAsync(new ListObjectsRequest
                         {
                             BucketName = _bucket,
                             Prefix = amazonSrcPath,
                             Marker = marker
                         }, cancellationToken);
-                        s3Objects.AddRange(listObjectsRequest.S3Objects);
-                        marker = listObjectsRequest.NextMarker;
+                        s3Objects.AddRange(listObjectsResponse.S3Objects);
+                        marker = listObjectsResponse.NextMarker;
                     }
                     while (marker != null);
 
@@ -316,9 +316,9 @@ namespace CKSource.FileSystem.Amazon
             {
                 try
                 {
-                    using (var fileTransferUtilityRequest = new TransferUtility(client))
+                    using (var fileTransferUtility = new TransferUtility(client))
                     {
-                        await fileTransferUtilityRequest.UploadAsync(fileStream, _bucket, amazonPath, cancellationToken);
+                        await fileTransferUtility.UploadAsync(fileStream, _bucket, amazonPath, cancellationToken);
                     }
                 }
                 catch(AmazonS3Exception ex)
@@ -356,7 +356,7 @@ namespace CKSource.FileSystem.Amazon
             var amazonContinuation = folderListContinuation as AmazonListContinuation;
             if (amazonContinuation == null)
             {
-                throw new ArgumentException(string.Format("{0} is invalid", "folderListContinuation"));
+                throw new ArgumentException(string.Format("{0} is invalid", nameof(folderListContinuation)));
             }
 
             return GetFolderInfosInternalAsync(amazonContinuation.Path, amazonContinuation.Marker, cancellationToken);
@@ -397,7 +397,7 @@ namespace CKSource.FileSystem.Amazon
             var amazonContinuation = fileListContinuation as AmazonListContinuation;
             if (amazonContinuation == null)
             {
-                throw new ArgumentException(string.Format("{0} is invalid", "fileListContinuation"));
+                throw new ArgumentException(string.Format("{0} is invalid", nameof(fileListContinuation)));
             }
 
             return GetFileInfosInternalAsync(amazonContinuation.Path, amazonContinuation.Marker, cancellationToken);
