@@ -328,13 +328,13 @@ namespace CKSource.FileSystem.Azure
         /// <inheritdoc />
         public Task<FolderListResult> GetFolderInfosAsync(IFolderListContinuation folderListContinuation, CancellationToken cancellationToken)
         {
-            var azurelistContinuation = folderListContinuation as AzureListContinuation;
-            if (azurelistContinuation == null)
+            var azureListContinuation = folderListContinuation as AzureListContinuation;
+            if (azureListContinuation == null)
             {
                 throw new ArgumentException($"{nameof(folderListContinuation)} is invalid");
             }
 
-            return GetFolderInfosInternalAsync(azurelistContinuation.Path, azurelistContinuation.ContinuationToken, cancellationToken);
+            return GetFolderInfosInternalAsync(azureListContinuation.Path, azureListContinuation.ContinuationToken, cancellationToken);
         }
 
         /// <inheritdoc />
@@ -348,13 +348,13 @@ namespace CKSource.FileSystem.Azure
         /// <inheritdoc />
         public Task<FileListResult> GetFileInfosAsync(IFileListContinuation fileListContinuation, CancellationToken cancellationToken)
         {
-            var azurelistContinuation = fileListContinuation as AzureListContinuation;
-            if (azurelistContinuation == null)
+            var azureListContinuation = fileListContinuation as AzureListContinuation;
+            if (azureListContinuation == null)
             {
                 throw new ArgumentException($"{nameof(fileListContinuation)} is invalid");
             }
 
-            return GetFileInfosInternalAsync(azurelistContinuation.Path, azurelistContinuation.ContinuationToken, cancellationToken);
+            return GetFileInfosInternalAsync(azureListContinuation.Path, azureListContinuation.ContinuationToken, cancellationToken);
         }
 
         /// <inheritdoc />
