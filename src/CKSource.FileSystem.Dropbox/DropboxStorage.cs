@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CKSource.FileSystem.Exceptions;
 using Dropbox.Api;
 using Dropbox.Api.Files;
+using Dropbox.Api.Sharing;
 
 namespace CKSource.FileSystem.Dropbox
 {
@@ -42,7 +43,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.CreateFolderAsync(dropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<CreateFolderError> ex)
+			catch (ApiException<CreateFolderError> ex)
 			{
 				throw new PermissionDeniedException(path, "Unauthorized to create folder", ex);
 			}
@@ -55,7 +56,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.DeleteAsync(dropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<DeleteError> ex)
+			catch (ApiException<DeleteError> ex)
 			{
 				if (ex.ErrorResponse.IsPathLookup)
 				{
@@ -79,7 +80,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.DeleteAsync(dropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<DeleteError> ex)
+			catch (ApiException<DeleteError> ex)
 			{
 				if (ex.ErrorResponse.IsPathLookup)
 				{
@@ -100,7 +101,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.MoveAsync(srcDropboxPath, destDropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<RelocationError> ex)
+			catch (ApiException<RelocationError> ex)
 			{
 				if (ex.ErrorResponse.IsFromLookup)
 				{
@@ -125,7 +126,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.MoveAsync(srcDropboxPath, destDropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<RelocationError> ex)
+			catch (ApiException<RelocationError> ex)
 			{
 				if (ex.ErrorResponse.IsFromLookup)
 				{
@@ -146,7 +147,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.CopyAsync(srcDropboxPath, destDropboxPath);
 			}
-			catch (global::Dropbox.Api.ApiException<RelocationError> ex)
+			catch (ApiException<RelocationError> ex)
 			{
 				if (ex.ErrorResponse.IsFromLookup)
 				{
@@ -167,7 +168,7 @@ namespace CKSource.FileSystem.Dropbox
 				var metadata = await _client.Files.GetMetadataAsync(dropboxPath);
 				return !metadata.IsDeleted;
 			}
-			catch (global::Dropbox.Api.ApiException<GetMetadataError> ex)
+			catch (ApiException<GetMetadataError> ex)
 			{
 				if (ex.ErrorResponse.AsPath.Value.IsNotFound)
 				{
@@ -188,7 +189,7 @@ namespace CKSource.FileSystem.Dropbox
 				var metadata = await _client.Files.GetMetadataAsync(dropboxPath);
 				return !metadata.IsDeleted;
 			}
-			catch (global::Dropbox.Api.ApiException<GetMetadataError> ex)
+			catch (ApiException<GetMetadataError> ex)
 			{
 				if (ex.ErrorResponse.AsPath.Value.IsNotFound)
 				{
@@ -208,7 +209,7 @@ namespace CKSource.FileSystem.Dropbox
 			{
 				await _client.Files.UploadAsync(new CommitInfo(dropboxPath), fileStream);
 			}
-			catch (global::Dropbox.Api.ApiException<UploadError> ex)
+			catch (ApiException<UploadError> ex)
 			{
 				throw new PermissionDeniedException(path, "Unauthorized to write file", ex);
 			}
@@ -222,7 +223,7 @@ namespace CKSource.FileSystem.Dropbox
 				var response = await _client.Files.DownloadAsync(dropboxPath);
 				return await response.GetContentAsStreamAsync();
 			}
-			catch (global::Dropbox.Api.ApiException<DownloadError> ex)
+			catch (ApiException<DownloadError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -280,7 +281,7 @@ namespace CKSource.FileSystem.Dropbox
 
 				return new FolderInfo(metadata.Name);
 			}
-			catch (global::Dropbox.Api.ApiException<GetMetadataError> ex)
+			catch (ApiException<GetMetadataError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -301,7 +302,7 @@ namespace CKSource.FileSystem.Dropbox
 				var metadata = await _client.Files.GetMetadataAsync(dropboxPath);
 				return new DropboxFileInfo(metadata.AsFile);
 			}
-			catch (global::Dropbox.Api.ApiException<GetMetadataError> ex)
+			catch (ApiException<GetMetadataError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -325,10 +326,10 @@ namespace CKSource.FileSystem.Dropbox
 					return publicSharedLink.Replace("dl=0", "dl=1");
 				}
 
-				var result = await _client.Sharing.CreateSharedLinkWithSettingsAsync(dropboxPath, new global::Dropbox.Api.Sharing.SharedLinkSettings(global::Dropbox.Api.Sharing.RequestedVisibility.Public.Instance));
+				var result = await _client.Sharing.CreateSharedLinkWithSettingsAsync(dropboxPath, new SharedLinkSettings(RequestedVisibility.Public.Instance));
 				return result.Url.Replace("dl=0", "dl=1");
 			}
-			catch (global::Dropbox.Api.ApiException<global::Dropbox.Api.Sharing.CreateSharedLinkError>)
+			catch (ApiException<CreateSharedLinkError>)
 			{
 				if (Path.IsFolder(path))
 				{
@@ -359,7 +360,7 @@ namespace CKSource.FileSystem.Dropbox
 				}
 				return url;
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderError> ex)
+			catch (ApiException<ListFolderError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -370,7 +371,7 @@ namespace CKSource.FileSystem.Dropbox
 					throw new PermissionDeniedException(path, "Unauthorized to access file", ex);
 				}
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderContinueError> ex)
+			catch (ApiException<ListFolderContinueError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -394,11 +395,11 @@ namespace CKSource.FileSystem.Dropbox
 				var result = items.Entries
 						.Where(x => x.IsDeleted == false)
 						.Where(x => x.IsFolder)
-						.Select(x => { return new FolderInfo(x.Name); })
+						.Select(x => new FolderInfo(x.Name))
 						.ToArray();
 				return new FolderListResult(result, items.HasMore ? new DropboxListContinuation(dropboxPath, items.Cursor) : null);
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderError> ex)
+			catch (ApiException<ListFolderError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -409,7 +410,7 @@ namespace CKSource.FileSystem.Dropbox
 					throw new PermissionDeniedException(dropboxPath, "Unauthorized to access folder", ex);
 				}
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderContinueError> ex)
+			catch (ApiException<ListFolderContinueError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -433,14 +434,11 @@ namespace CKSource.FileSystem.Dropbox
 						.Where(x => x.IsDeleted == false)
 						.Where(x => x.IsFile)
 						.Select(x => x.AsFile)
-						.Select(x =>
-						{
-							return new DropboxFileInfo(x);
-						})
+						.Select(x => new DropboxFileInfo(x))
 						.ToArray();
 				return new FileListResult(result, items.HasMore ? new DropboxListContinuation(dropboxPath, items.Cursor) : null);
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderError> ex)
+			catch (ApiException<ListFolderError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
@@ -451,7 +449,7 @@ namespace CKSource.FileSystem.Dropbox
 					throw new PermissionDeniedException(dropboxPath, "Unauthorized to access file", ex);
 				}
 			}
-			catch (global::Dropbox.Api.ApiException<ListFolderContinueError> ex)
+			catch (ApiException<ListFolderContinueError> ex)
 			{
 				if (ex.ErrorResponse.IsPath)
 				{
