@@ -17,10 +17,10 @@ namespace CKSource.FileSystem.Tests
 		protected override int ProgressCallsOfAFolderMove => 2;
 
 		[Fact]
-		public async Task TheEnvironmentsClientRunsTheFilesJob()
+		public async Task FilesWorkWithTheEnvironmentsCredentials()
 		{
 			await Create("/").CreateFolderAsync(Root, None);
-			await RunFilesJobAsync(new AmazonStorage(Bucket, Root));
+			await AssertFileOperationsAsync(new AmazonStorage(Bucket, Root));
 		}
 
 		[Fact]

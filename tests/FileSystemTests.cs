@@ -10,7 +10,7 @@ using Xunit;
 namespace CKSource.FileSystem.Tests
 {
 	/// <summary>
-	/// The folder and file jobs that every back end runs, each under a root of its own.
+	/// The folder and file operations that every back end tests, each under a root of its own.
 	/// </summary>
 	public abstract class FileSystemTests
 	{
@@ -83,10 +83,10 @@ namespace CKSource.FileSystem.Tests
 		[Fact]
 		public async Task FilesAreWrittenReadListedCopiedMovedAndDeleted()
 		{
-			await RunFilesJobAsync(await CreateUnderRootAsync());
+			await AssertFileOperationsAsync(await CreateUnderRootAsync());
 		}
 
-		protected async Task RunFilesJobAsync(IFileSystem fileSystem)
+		protected async Task AssertFileOperationsAsync(IFileSystem fileSystem)
 		{
 			await WriteTextAsync(fileSystem, "/a.txt", "hello");
 			Assert.Equal("hello", await ReadTextAsync(fileSystem, "/a.txt"));
